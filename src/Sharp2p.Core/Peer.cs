@@ -6,7 +6,9 @@ using System.IO;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using Sharp2p.Core.ControlMessage;
@@ -37,6 +39,22 @@ namespace Sharp2p.Core
     public class PeerList
     {
         public List<PeerInfo> peers = new List<PeerInfo>();
+    }
+
+    public class MessageBinder : SerializationBinder
+    {
+        public override Type BindToType(string assemblyName, string typeName)
+        {
+            foreach (var type in new[] {typeof(Guid), typeof(List<PeerInfo>)})
+            {
+                if (type.FullName == typeName)
+                {
+                    return type;
+                }
+            }
+            return typeof(Peer).Assembly.GetType(typeName) ??
+                   throw new SerializationException("a message can't hold " + typeName);
+        }
     }
 
     public abstract class Peer
@@ -74,7 +92,15 @@ namespace Sharp2p.Core
                 {
                     while (true)
                     {
-                        Open(listener.AcceptTcpClient(), null);
+                        var client = listener.AcceptTcpClient();
+                        try
+                        {
+                            Open(client, null);
+                        }
+                        catch (Exception e) when (e is IOException || e is AuthenticationException)
+                        {
+                            client.Close();
+                        }
                     }
                 }) {IsBackground = true}.Start();
             }
@@ -94,7 +120,7 @@ namespace Sharp2p.Core
         {
             using (var client = new TcpClient(host, port))
             {
-                var formatter = new BinaryFormatter();
+                var formatter = new BinaryFormatter {Binder = new MessageBinder()};
                 formatter.Serialize(client.GetStream(),
                     new PeerInfo {guid = guid, host = this.host, port1 = port1, port2 = port2});
                 peers = (PeerList) formatter.Deserialize(client.GetStream());
@@ -244,7 +270,7 @@ namespace Sharp2p.Core
             {
                 while (true)
                 {
-                    peer.Receive(this, (P2PMessage) new BinaryFormatter().Deserialize(stream));
+                    peer.Receive(this, (P2PMessage) new BinaryFormatter {Binder = new MessageBinder()}.Deserialize(stream));
                 }
             }
             catch (Exception)

@@ -23,7 +23,7 @@ namespace BootstrapServer
             {
                 using (var client = listener.AcceptTcpClient())
                 {
-                    var formatter = new BinaryFormatter();
+                    var formatter = new BinaryFormatter {Binder = new MessageBinder()};
                     var entry = (PeerInfo) formatter.Deserialize(client.GetStream());
                     list.peers.RemoveAll(peer => peer.guid == entry.guid);
                     list.peers.Add(entry);
